@@ -155,6 +155,13 @@ namespace VCDiff.Tests
 				Assert.Equal(previous, Apply(diff, chain, first));
 				Assert.Equal(CRC(previous), diff.TargetCRC);
 				Assert.Empty(Directory.GetFiles(folder));
+
+				// A chain cut short fails and still deletes its temporary file
+				diff.SetSource(new MemoryStream(first));
+				diff.SetTarget(new MemoryStream());
+				diff.SetDelta(new MemoryStream(chain[0..^1]));
+				Assert.False(diff.Apply());
+				Assert.Empty(Directory.GetFiles(folder));
 			}
 			finally
 			{
